@@ -75,6 +75,9 @@ namespace SpiMngx
 		public static extern HINSTANCE__* LoadLibraryA(SByte *p0);
 
 		[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi), System.Security.SuppressUnmanagedCodeSecurityAttribute]
+		public static extern void* GetProcAddress(HINSTANCE__ *p0, String p1);
+
+		[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi), System.Security.SuppressUnmanagedCodeSecurityAttribute]
 		public static extern Int32 WriteFile(void *p0, void *p1, UInt32 p2, UInt32 *p3, _OVERLAPPED *p4);
 
 		[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi), System.Security.SuppressUnmanagedCodeSecurityAttribute]
@@ -100,19 +103,19 @@ namespace SpiMngx
 		}
 		public static unsafe void FreeLocalHeap(SPI.LocalHeap *heap)
 		{
-			UInt32 hLocal = (UInt32)heap->lhs;
-			if (hLocal != 0)
+			void* hLocal = (void*)heap->lhs;
+			if (hLocal != null)
 			{
-				LocalFree((void*)hLocal);
+				LocalFree(hLocal);
 				heap->lhs = 0;
 			}
 		}
 		public static unsafe void* LockLocalHeap(SPI.LocalHeap *heap)
 		{
-			UInt32 hLocal = (UInt32)heap->lhs;
-			if (hLocal == 0)
+			void* hLocal = (void*)heap->lhs;
+			if (hLocal == null)
 				return null;
-			return LocalLock((void*)hLocal);
+			return LocalLock(hLocal);
 		}
 		public static unsafe void ResetLocalHeap(SPI.LocalHeap *heap)
 		{
@@ -163,12 +166,12 @@ namespace SpiMngx
 		public static unsafe SPI.String2A* InitString2A(SPI.String2A* str, String rhs)
 		{
 			IntPtr buffer = Marshal.StringToHGlobalAnsi(rhs);
-			*(Int32 *)str = (Int32)buffer;
+			*(IntPtr *)str = buffer;
 			return str;
 		}
 		public static unsafe void FreeString2A(SPI.String2A *str)
 		{
-			IntPtr buffer = new IntPtr(*(Int32 *)str);
+			IntPtr buffer = *(IntPtr *)str;
 			Marshal.FreeHGlobal(buffer);
 		}
 		public static unsafe SByte* GetString2A(SPI.String2A *str)

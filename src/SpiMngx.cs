@@ -63,7 +63,7 @@ namespace SpiMngx
 		{
 			if (m_position < m_length)
 			{
-				Byte value = *(Byte*)((Int32)m_data + m_position);
+				Byte value = *((Byte*)m_data + m_position);
 				++m_position;
 				return value;
 			}
@@ -170,7 +170,7 @@ namespace SpiMngx
 	/// <summary>
 	/// PictureInfo struct.
 	/// </summary>
-	[StructLayout(LayoutKind.Sequential)]
+	[StructLayout(LayoutKind.Sequential, Pack = 1)]
 	public struct PictureInfo
 	{
 		public Int32 left, top; // 画像を展開する位置（画像左上から何画素目から表示するか）
@@ -259,7 +259,7 @@ namespace SpiMngx
 			{
 				if (m_info->timestamp != 0)
 				{
-					tm *t = Module.localtime((int*)((int)m_info + 20));
+					tm *t = Module.localtime((int*)((Byte*)m_info + 20));
 					return new DateTime(t->tm_year > 1900 ? t->tm_year : t->tm_year+1900, t->tm_mon + 1, t->tm_mday, t->tm_hour, t->tm_min, t->tm_sec);
 				}
 				return new DateTime(0);
@@ -407,7 +407,7 @@ namespace SpiMngx
 				Color[] colorList = new Color[n];
 				Int32 *pdst = (Int32*)(&m_bmi->bmiHeader + 1);
 				for (UInt32 i = 0; i < n; ++i)
-					colorList[i] = Color.FromArgb(pdst[i]);
+					colorList[i] = Color.FromArgb(255, Color.FromArgb(pdst[i]));
 				return colorList;
 			}
 		}
@@ -417,6 +417,12 @@ namespace SpiMngx
 			{
 				return m_stream;
 			}
+		}
+
+		internal unsafe BitmapInfo(LocalStream stream)
+		{
+			m_stream = stream;
+			m_bmi = (tagBITMAPINFO*)stream.GetPointer();
 		}
 
 		private LocalStream m_stream;
