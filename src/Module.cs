@@ -129,23 +129,23 @@ namespace SpiMngx
 			if (clrUsed != 0)
 				size = clrUsed << 2;
 			else
-				size = (UInt32)(4 << bmih->biBitCount);
+				size = bmih->biBitCount <= 8 ? (UInt32)(4 << bmih->biBitCount) : 0;
 			return size;
 		}
 		public static unsafe UInt32 GetStride(tagBITMAPINFOHEADER *bmih)
 		{
-			return (UInt32)((((int)bmih->biBitCount * bmih->biWidth >> 3) + 3) & ~3);
+			return (UInt32)((((int)bmih->biBitCount * bmih->biWidth + 7 >> 3) + 3) & ~3);
 		}
 		public static unsafe UInt32 GetImageSize(tagBITMAPINFOHEADER *bmih)
 		{
-			return (UInt32)(((((int)bmih->biBitCount * bmih->biWidth >> 3) + 3) & ~3) * bmih->biHeight);
+			return (UInt32)(((((int)bmih->biBitCount * bmih->biWidth + 7 >> 3) + 3) & ~3) * bmih->biHeight);
 		}
 		public static unsafe Int32 AppendPathSeparator(sbyte *path)
 		{
 			Int32 length = lstrlenA(path);
 			if (length > 0)
 			{
-				SByte last = *((SByte *)((int)path + length - 1));
+				SByte last = *(path + length - 1);
 				switch (last)
 				{
 					case (SByte)'/':
@@ -153,9 +153,9 @@ namespace SpiMngx
 					case (SByte)'\\':
 						break;
 					default:
-						*((SByte *)((int)path + length)) = (SByte)'\\';
+						*(path + length) = (SByte)'\\';
 						++length;
-						*((SByte *)(length + (int)path)) = 0;
+						*(length + path) = 0;
 						break;
 				}
 			}

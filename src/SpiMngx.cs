@@ -77,17 +77,17 @@ namespace SpiMngx
 			switch (origin)
 			{
 				case SeekOrigin.Begin:
-					m_position = pos;
 					break;
 				default:
-					m_position += pos;
+					pos += m_position;
 					break;
 				case SeekOrigin.End:
-					m_position = m_length + pos;
+					pos += m_length;
 					break;
 			}
-			if (m_position > m_length)
+			if (pos < 0 || pos > m_length)
 				throw new IOException();
+			m_position = pos;
 			return m_position;
 		}
 		public override void SetLength(long value)
@@ -563,7 +563,7 @@ namespace SpiMngx
 					pfm = 0x30803;
 					break;
 				case 16:
-					pfm = 0x31005;
+					pfm = 0x21005;
 					break;
 				case 24:
 					pfm = 0x21808;

@@ -199,6 +199,8 @@ namespace SpiMngx.Tests
                 {
                     data.CopyTo(copy);
                     Assert.Equal(new byte[] { 0, 1, 2, 255 }, copy.ToArray());
+                    Assert.Throws<IOException>(() => data.Seek(-5, SeekOrigin.End));
+                    Assert.Equal(4, data.Position);
                 }
                 Assert.Equal(SpiException.OtherError, Assert.Throws<SpiException>(() => spi.GetFileInfo(Files.Archive, "none.txt")).ErrorCode);
             }
