@@ -549,33 +549,33 @@ namespace SpiMngx
 		unsafe private protected PixelFormat GetPixelFormat(tagBITMAPINFOHEADER *bmih)
 		{
 			if (bmih->biCompression != 0)
-				return 0;
-			Int32 pfm;
+				return PixelFormat.Undefined;
+			PixelFormat pfm;
 			switch (bmih->biBitCount)
 			{
 				case 1:
-					pfm = 0x30101;
+					pfm = PixelFormat.Format1bppIndexed;
 					break;
 				case 4:
-					pfm = 0x30402;
+					pfm = PixelFormat.Format4bppIndexed;
 					break;
 				case 8:
-					pfm = 0x30803;
+					pfm = PixelFormat.Format8bppIndexed;
 					break;
 				case 16:
-					pfm = 0x21005;
+					pfm = PixelFormat.Format16bppRgb555;
 					break;
 				case 24:
-					pfm = 0x21808;
+					pfm = PixelFormat.Format24bppRgb;
 					break;
 				case 32:
-					pfm = 0x26200A;
+					pfm = PixelFormat.Format32bppArgb;
 					break;
 				default:
-					pfm = 0;
+					pfm = PixelFormat.Undefined;
 					break;
 			}
-			return (PixelFormat)pfm;
+			return pfm;
 		}
 		public void SavePicture(String srcPath, String destPath, ImageFormat format)
 		{
