@@ -124,7 +124,7 @@ namespace SpiMngx
 		}
 		public static unsafe UInt32 GetPaletteSize(tagBITMAPINFOHEADER *bmih)
 		{
-			UInt32 clrUsed = (UInt32)bmih->biClrUsed;
+			UInt32 clrUsed = bmih->biClrUsed;
 			UInt32 size;
 			if (clrUsed != 0)
 				size = clrUsed << 2;
@@ -134,11 +134,11 @@ namespace SpiMngx
 		}
 		public static unsafe UInt32 GetStride(tagBITMAPINFOHEADER *bmih)
 		{
-			return (UInt32)((((int)bmih->biBitCount * bmih->biWidth + 7 >> 3) + 3) & ~3);
+			return (UInt32)(((bmih->biBitCount * bmih->biWidth + 7 >> 3) + 3) & ~3);
 		}
 		public static unsafe UInt32 GetImageSize(tagBITMAPINFOHEADER *bmih)
 		{
-			return (UInt32)(((((int)bmih->biBitCount * bmih->biWidth + 7 >> 3) + 3) & ~3) * bmih->biHeight);
+			return (UInt32)((((bmih->biBitCount * bmih->biWidth + 7 >> 3) + 3) & ~3) * bmih->biHeight);
 		}
 		public static unsafe Int32 AppendPathSeparator(sbyte *path)
 		{
@@ -193,7 +193,7 @@ namespace SpiMngx
 					}
 					else
 					{
-						if ((Int32)spi.Load() != 0)
+						if (spi.Load() != SpiVer.Invalid)
 						{
 							if (spi.IsSupportedEx(fileName, buffer))
 								return spi;
@@ -220,7 +220,7 @@ namespace SpiMngx
 					}
 					else
 					{
-						if ((Int32)spi.Load() != 0)
+						if (spi.Load() != SpiVer.Invalid)
 						{
 							if (spi.IsSupportedEx(fileName, buffer))
 								return spi;

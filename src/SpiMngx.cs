@@ -195,8 +195,7 @@ namespace SpiMngx
 
 		public unsafe FileInfo()
 		{
-			SPI.fileInfo *info = (SPI.fileInfo*)Module.@new((UInt32)sizeof(SPI.fileInfo));
-			m_info = info;
+			m_info = (SPI.fileInfo*)Module.@new((UInt32)sizeof(SPI.fileInfo));
 			m_bManaged = true;
 		}
 		unsafe internal FileInfo(SPI.fileInfo *info)
@@ -222,7 +221,7 @@ namespace SpiMngx
 		{
 			get
 			{
-				return Marshal.PtrToStringAnsi((IntPtr)m_info);
+				return Marshal.PtrToStringAnsi((IntPtr)m_info->method);
 			}
 		}
 		public unsafe Int32 FileSize
@@ -259,7 +258,7 @@ namespace SpiMngx
 			{
 				if (m_info->timestamp != 0)
 				{
-					tm *t = Module.localtime((int*)((Byte*)m_info + 20));
+					tm *t = Module.localtime(&m_info->timestamp);
 					return new DateTime(t->tm_year > 1900 ? t->tm_year : t->tm_year+1900, t->tm_mon + 1, t->tm_mday, t->tm_hour, t->tm_min, t->tm_sec);
 				}
 				return new DateTime(0);
@@ -377,21 +376,21 @@ namespace SpiMngx
 		{
 			get
 			{
-				return (UInt32)m_bmi->bmiHeader.biCompression;
+				return m_bmi->bmiHeader.biCompression;
 			}
 		}
 		public unsafe UInt32 ClrImportant
 		{
 			get
 			{
-				return (UInt32)m_bmi->bmiHeader.biClrImportant;
+				return m_bmi->bmiHeader.biClrImportant;
 			}
 		}
 		public unsafe UInt32 ClrUsed
 		{
 			get
 			{
-				return (UInt32)m_bmi->bmiHeader.biClrUsed;
+				return m_bmi->bmiHeader.biClrUsed;
 			}
 		}
 		public unsafe Color[] Palette
@@ -400,8 +399,8 @@ namespace SpiMngx
 			{
 				if (m_bmi->bmiHeader.biBitCount > 8)
 					return null;
-				UInt32 n = (UInt32)m_bmi->bmiHeader.biClrUsed;
-				UInt32 maxColors = (UInt32)1 << m_bmi->bmiHeader.biBitCount;
+				UInt32 n = m_bmi->bmiHeader.biClrUsed;
+				UInt32 maxColors = 1u << m_bmi->bmiHeader.biBitCount;
 				if (n == 0 || n > maxColors)
 					n = maxColors;
 				Color[] colorList = new Color[n];
@@ -450,7 +449,7 @@ namespace SpiMngx
 		internal unsafe void Init(String spiName)
 		{
 			mSpiName = spiName;
-			mhSpi = default(HINSTANCE__*);
+			mhSpi = null;
 			lpGetPluginInfo = null;
 			lpIsSupported = null;
 			lpGetPictureInfo = null;
@@ -527,11 +526,11 @@ namespace SpiMngx
 		}
 		public Boolean IsSupported(String fileName)
 		{
-			return IsSupported(fileName, 0) == false ? false : true;
+			return IsSupported(fileName, 0);
 		}
 		public void ConfigurationDlg()
 		{
-			ConfigurationDlg(new IntPtr(0), 1);
+			ConfigurationDlg(IntPtr.Zero, 1);
 		}
 	}
 
