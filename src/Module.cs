@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace SpiMngx
@@ -13,9 +12,6 @@ namespace SpiMngx
 
 		[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi), System.Security.SuppressUnmanagedCodeSecurityAttribute]
 		public static extern void* LocalFree(void *p0);
-
-		[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), System.Security.SuppressUnmanagedCodeSecurityAttribute]
-		public static extern Int32 _DllMainCRTStartup(void *p0, UInt32 p1, void * p2);
 
 		[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi), System.Security.SuppressUnmanagedCodeSecurityAttribute]
 		public static extern void Sleep(UInt32 p0);
@@ -43,9 +39,6 @@ namespace SpiMngx
 
 		[DllImport("MSVCRT.dll", CallingConvention = CallingConvention.Cdecl), System.Security.SuppressUnmanagedCodeSecurityAttribute]
 		public static extern tm* localtime(Int32 *p0);
-
-		[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), System.Security.SuppressUnmanagedCodeSecurityAttribute]
-		public static extern Int32 NativeHelper(Int32 p0, Int32 p1, Int32 p2);
 
 		[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi), System.Security.SuppressUnmanagedCodeSecurityAttribute]
 		public static extern Int32 FreeLibrary(HINSTANCE__ *p0);
@@ -95,7 +88,6 @@ namespace SpiMngx
 		[DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi), System.Security.SuppressUnmanagedCodeSecurityAttribute]
 		public static extern UInt32 GetSystemDirectoryA(SByte *p0, UInt32 p1);
 
-		[System.Runtime.CompilerServices.SpecialName]
 		public static unsafe SPI.LocalHeap* InitLocalHeap(SPI.LocalHeap *heap)
 		{
 			heap->lhs = 0;
@@ -162,7 +154,6 @@ namespace SpiMngx
 			return length;
 		}
 
-		[System.Runtime.CompilerServices.SpecialName]
 		public static unsafe SPI.String2A* InitString2A(SPI.String2A* str, String rhs)
 		{
 			IntPtr buffer = Marshal.StringToHGlobalAnsi(rhs);
