@@ -90,29 +90,29 @@ namespace SpiMngx
 
 		public static unsafe SPI.LocalHeap* InitLocalHeap(SPI.LocalHeap *heap)
 		{
-			heap->lhs = 0;
+			heap->hLocal = 0;
 			return heap;
 		}
 		public static unsafe void FreeLocalHeap(SPI.LocalHeap *heap)
 		{
-			void* hLocal = (void*)heap->lhs;
+			void* hLocal = (void*)heap->hLocal;
 			if (hLocal != null)
 			{
 				LocalFree(hLocal);
-				heap->lhs = 0;
+				heap->hLocal = 0;
 			}
 		}
 		public static unsafe void* LockLocalHeap(SPI.LocalHeap *heap)
 		{
-			void* hLocal = (void*)heap->lhs;
+			void* hLocal = (void*)heap->hLocal;
 			if (hLocal == null)
 				return null;
 			return LocalLock(hLocal);
 		}
 		public static unsafe void ResetLocalHeap(SPI.LocalHeap *heap)
 		{
-			LocalFree((void*)heap->lhs);
-			heap->lhs = 0;
+			LocalFree((void*)heap->hLocal);
+			heap->hLocal = 0;
 		}
 		public static unsafe UInt32 GetPaletteSize(tagBITMAPINFOHEADER *bmih)
 		{

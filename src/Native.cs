@@ -39,7 +39,7 @@ namespace SpiMngx.SPI
 	// A block that a plug-in allocates (HLOCAL).
 	internal struct LocalHeap
 	{
-		public nint lhs;
+		public nint hLocal;
 	}
 
 	// An ANSI copy of a String, made by Module.InitString2A.

@@ -198,13 +198,13 @@ namespace SpiMngx
 			Module.InitString2A(&name, path);
 			try
 			{
-				ThrowIfError(((GetPictureProc)func)(Module.GetString2A(&name), offset, 0, &hBInfo.lhs, &hBm.lhs, null, 0));
+				ThrowIfError(((GetPictureProc)func)(Module.GetString2A(&name), offset, 0, &hBInfo.hLocal, &hBm.hLocal, null, 0));
 				tagBITMAPINFOHEADER* bmih = (tagBITMAPINFOHEADER*)Module.LockLocalHeap(&hBInfo);
 				UInt32 palette = bmih->biBitCount <= 8 ? Module.GetPaletteSize(bmih) : 0;
-				info = new BitmapInfo(new LocalStream((void*)hBInfo.lhs, (Int32)(bmih->biSize + palette)));
-				hBInfo.lhs = 0;
-				LocalStream bits = new LocalStream((void*)hBm.lhs, (Int32)Module.GetImageSize(bmih));
-				hBm.lhs = 0;
+				info = new BitmapInfo(new LocalStream((void*)hBInfo.hLocal, (Int32)(bmih->biSize + palette)));
+				hBInfo.hLocal = 0;
+				LocalStream bits = new LocalStream((void*)hBm.hLocal, (Int32)Module.GetImageSize(bmih));
+				hBm.hLocal = 0;
 				return bits;
 			}
 			finally
@@ -255,10 +255,10 @@ namespace SpiMngx
 			Module.InitString2A(&name, path);
 			try
 			{
-				ThrowIfError(((GetArchiveInfoProc)lpGetArchiveInfo)(Module.GetString2A(&name), offset, 0, &hInfo.lhs));
+				ThrowIfError(((GetArchiveInfoProc)lpGetArchiveInfo)(Module.GetString2A(&name), offset, 0, &hInfo.hLocal));
 				FileInfoCollection files = new FileInfoCollection();
-				files.CopyFrom((void*)hInfo.lhs);
-				hInfo.lhs = 0;
+				files.CopyFrom((void*)hInfo.hLocal);
+				hInfo.hLocal = 0;
 				return files;
 			}
 			finally
@@ -299,9 +299,9 @@ namespace SpiMngx
 			Module.InitString2A(&name, path);
 			try
 			{
-				ThrowIfError(((GetFileProc)lpGetFile)(Module.GetString2A(&name), info.Position, (SByte*)&hFile.lhs, 0x100, null, 0));
-				LocalStream stream = new LocalStream((void*)hFile.lhs, info.FileSize);
-				hFile.lhs = 0;
+				ThrowIfError(((GetFileProc)lpGetFile)(Module.GetString2A(&name), info.Position, (SByte*)&hFile.hLocal, 0x100, null, 0));
+				LocalStream stream = new LocalStream((void*)hFile.hLocal, info.FileSize);
+				hFile.hLocal = 0;
 				return stream;
 			}
 			finally
