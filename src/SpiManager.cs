@@ -136,7 +136,7 @@ namespace SpiMngx
         /// <summary>
         /// Image | Archive | Each, i.e. 1 + 2 + 16 = 19.
         /// </summary>
-        Default = 19,
+        Default = Image | Archive | Each,
     }
 
     [Flags]
@@ -151,7 +151,7 @@ namespace SpiMngx
         /// IfNeeded | Load00IN | Load00AM | SusieDir | SystemDir, i.e. 1 + 4096 + 8192 + 65536 +
         /// 131072 = 208897.
         /// </summary>
-        Default = 208897,
+        Default = IfNeeded | Load00IN | Load00AM | SusieDir | SystemDir,
     }
 
     public enum SpiVer : int
