@@ -130,7 +130,7 @@ namespace SpiMngx
 		}
 		public static unsafe UInt32 GetImageSize(tagBITMAPINFOHEADER *bmih)
 		{
-			return (UInt32)((((bmih->biBitCount * bmih->biWidth + 7 >> 3) + 3) & ~3) * bmih->biHeight);
+			return GetStride(bmih) * (UInt32)bmih->biHeight;
 		}
 		public static unsafe Int32 AppendPathSeparator(sbyte *path)
 		{
